@@ -18,8 +18,8 @@ using Serilog;
 namespace Plugin.App.Handlers.IikoIntegration
 {
     /// <summary>
-    /// Subscribes to navigation to the payment screen. The handler body is empty, so the injected
-    /// view, credentials and config services are not used.
+    /// Subscribes to navigation to the payment screen, where UiConfig may ask to offer the cashier to
+    /// pay the order's unpaid rest with NewPay.
     /// </summary>
     [Precreation]
     public class NewPayActionHandler : IEventsHandler
@@ -48,6 +48,17 @@ namespace Plugin.App.Handlers.IikoIntegration
         private void NavigatingToPaymentScreen(
             (IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext) arg)
         {
+            try
+            {
+                if (_configurationService.Config.ShowNewPayActionDialog)
+                {
+                    _viewService.ShowNewPayActionDialog(() => arg.Item3.AddNewPayPaymentType(arg.Item1, _credentials));
+                }
+            }
+            catch (Exception exception)
+            {
+                _logger.Error(exception, exception.Message);
+            }
         }
 
         public void Dispose()
