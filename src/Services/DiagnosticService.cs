@@ -28,30 +28,25 @@ namespace Plugin.App.Services
         {
             var paymentType = _operationService.GetNewPayPaymentType();
             var address = _configurationService.Config.Address;
-            var items = new List<DiagnosticItem>
-            {
-                new DiagnosticItem { Name = "Тип оплаты NewPay", Result = paymentType?.Name ?? "Не найден", IsOk = paymentType != null },
-                new DiagnosticItem { Name = "Адрес сервера NewPay", Result = string.IsNullOrWhiteSpace(address) ? "Не задан" : address, IsOk = !string.IsNullOrWhiteSpace(address) }
-            };
-
-            var answer = new DiagnosticItem { Name = "Ответ сервера NewPay" };
+            string error = null;
             try
             {
                 using (var client = new WebClient())
                 {
                     client.DownloadString(address);
                 }
-
-                answer.Result = "Сервер отвечает";
-                answer.IsOk = true;
             }
             catch (Exception exception)
             {
-                answer.Result = exception.Message;
+                error = exception.Message;
             }
 
-            items.Add(answer);
-            return items;
+            return new[]
+            {
+                new DiagnosticItem { Name = "Тип оплаты NewPay", Result = paymentType?.Name ?? "Не найден", IsOk = paymentType != null },
+                new DiagnosticItem { Name = "Адрес сервера NewPay", Result = address ?? "Не задан", IsOk = !string.IsNullOrWhiteSpace(address) },
+                new DiagnosticItem { Name = "Ответ сервера NewPay", Result = error ?? "Сервер отвечает", IsOk = error == null }
+            };
         }
     }
 }
