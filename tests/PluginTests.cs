@@ -108,6 +108,16 @@ namespace Plugin.App.Tests
         }
 
         [Fact]
+        public void SilentPayment_NeverPaid_FailsAtTimeLimit()
+        {
+            PluginContext.Container.Resolve<BaseConfigurationService<NewPayConfig>>().Config.PayTimeout = TimeSpan.FromSeconds(1);
+            var payment = StartSilentPayment(out _);
+
+            var exception = Assert.Throws<AggregateException>(() => payment.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal("Время ожидания оплаты истекло.", exception.InnerException.Message);
+        }
+
+        [Fact]
         public void Return_WithoutStoredData_Fails()
         {
             _host.Run("order 350");

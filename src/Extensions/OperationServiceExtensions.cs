@@ -42,9 +42,13 @@ namespace Plugin.App.Extensions
         /// </summary>
         public static void AddNewPayPaymentType(this IOperationService operationService, IOrder order, ICredentials credentials)
         {
-            // The result is not checked here, so a missing payment type fails on paymentType.Id
-            // below.
+            // A missing payment type is already logged, and nothing is added.
             var paymentType = GetNewPayPaymentType(operationService);
+            if (paymentType == null)
+            {
+                return;
+            }
+
             // CustomData starts empty, so the processor's GetCustomData returns null and
             // CanPaySilently reports false.
             var additionalData = new ExternalPaymentItemAdditionalData { CustomData = null };

@@ -15,7 +15,8 @@ namespace Plugin.App.Interfaces
         NewPayPaymentData CancelPay(string saleToken);
         NewPayPaymentData CreateAndGetPayData(decimal cost, IReadOnlyCollection<IOrderRootItem> items);
         /// <summary>
-        /// The silent payment loop calls this every 2 seconds until it returns Paid or Cancelled.
+        /// The silent payment loop calls this every 2 seconds until it returns Paid or Cancelled,
+        /// or the settings' PayTimeout runs out.
         /// </summary>
         PayStatus IsPaid(string saleToken, bool force = false);
     }

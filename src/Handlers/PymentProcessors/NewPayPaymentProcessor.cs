@@ -7,6 +7,7 @@ using Plugin.App.Interfaces;
 using Plugin.App.Models;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Extensions;
+using Plugin.Sdk.Services;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
@@ -114,11 +115,13 @@ namespace Plugin.App.Handlers.PymentProcessors
                         var paymentData = CreateAndGetPayData(sum, order);
                         customData.SaleToken = paymentData.SaleToken;
                         customData.PayLink = paymentData.PayLink;
+                        SetCustomData(context, customData);
                     }
 
-                    // Polls every 2 seconds with no time limit. The loop ends only on Paid or
-                    // Cancelled, so NoConnection and NotPaid keep it waiting.
+                    // Polls every 2 seconds until the settings' PayTimeout runs out. NoConnection and
+                    // NotPaid keep it waiting until then.
                     var payStatus = PayStatus.NotPaid;
+                    var deadline = DateTime.Now + PluginContext.Container.Resolve<BaseConfigurationService<NewPayConfig>>().Config.PayTimeout;
                     while (payStatus != PayStatus.Paid)
                     {
                         // Checked before the first sleep too, but the status starts as NotPaid, so
@@ -128,12 +131,17 @@ namespace Plugin.App.Handlers.PymentProcessors
                             throw new PaymentActionFailedException("Операция была отменена.");
                         }
 
+                        if (DateTime.Now > deadline)
+                        {
+                            throw new PaymentActionFailedException("Время ожидания оплаты истекло.");
+                        }
+
                         Thread.Sleep(TimeSpan.FromSeconds(2));
                         payStatus = PurchaseService.IsPaid(customData.SaleToken);
                     }
 
-                    // Written back only after payment, so a fresh token from this call is lost if
-                    // polling throws.
+                    // A fresh token was written as soon as its sale was created, so a failed poll
+                    // leaves it for the next call.
                     SetCustomData(context, customData);
                 }
             }
