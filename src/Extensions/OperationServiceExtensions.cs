@@ -31,7 +31,7 @@ namespace Plugin.App.Extensions
             }
             catch (Exception exception)
             {
-                Log.Error(exception, $"Не удалось получить тип оплаты {{TypeName}}: {{ErrorMessage}}", NewPayPaymentSystemKey, exception.Message);
+                Log.Error(exception, "Не удалось получить тип оплаты {TypeName}: {ErrorMessage}", NewPayPaymentSystemKey, exception.Message);
                 return null;
             }
         }
